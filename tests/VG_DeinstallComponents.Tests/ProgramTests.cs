@@ -19,8 +19,9 @@ namespace VG_DeinstallComponents.Tests
         // Under Mono this is /usr/share, where the default trace folders are made.
         static readonly string commonapplicationdata = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         readonly string folder = Path.Combine(Path.GetTempPath(), "VG_DeinstallComponents.Tests." + Guid.NewGuid().ToString("N"));
-        readonly string[] tracefolders = { "MilaBex", "Velvodex" };
-        readonly bool[] tracefolderexisted;
+        // The default trace folders that are not there yet: a test that makes them removes them.
+        readonly string[] newtracefolders = new[] { "MilaBex", "Velvodex" }
+            .Select(name => Path.Combine(commonapplicationdata, name)).Where(path => !Directory.Exists(path)).ToArray();
         readonly string today = DateTime.Now.ToString("yyMMdd");
 
         static ProgramTests()
@@ -33,7 +34,6 @@ namespace VG_DeinstallComponents.Tests
         {
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", folder);
-            tracefolderexisted = tracefolders.Select(name => Directory.Exists(Path.Combine(commonapplicationdata, name))).ToArray();
         }
 
         public void Dispose()
@@ -44,12 +44,9 @@ namespace VG_DeinstallComponents.Tests
                 Directory.Delete(registrystore, true);
             }
             Directory.Delete(folder, true);
-            for (int i = 0; i < tracefolders.Length; i++)
+            foreach (string tracefolder in newtracefolders.Where(Directory.Exists))
             {
-                if (!tracefolderexisted[i] && Directory.Exists(Path.Combine(commonapplicationdata, tracefolders[i])))
-                {
-                    Directory.Delete(Path.Combine(commonapplicationdata, tracefolders[i]), true);
-                }
+                Directory.Delete(tracefolder, true);
             }
         }
 
