@@ -88,11 +88,13 @@ namespace VG_DeinstallComponents
                 // Opening the 32-bit view makes this reach the WOW6432Node part of the registry on
                 // 64-bit Windows, whatever the bitness of this process.
                 RegistryKey hklm32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                // GetValue reads a value with this literal name directly under the hive root, not
-                // a value in the Update subkey. When no such value exists it returns the default
-                // "NOUPDATE", so the tree is deleted unless a value of that name holds something
-                // else.
-                if ((string)hklm32.GetValue("SOFTWARE\\Velvodex\\VisualGroups\\Update", "NOUPDATE") == "NOUPDATE")
+                // The Update value of the software's key is read before the tree is deleted. When
+                // there is no such value the default "NOUPDATE" is used, so the tree is deleted
+                // unless the value holds something else.
+                RegistryKey visualgroups = hklm32.OpenSubKey("SOFTWARE\\Velvodex\\VisualGroups");
+                string update = (string)visualgroups.GetValue("Update", "NOUPDATE");
+                visualgroups.Close();
+                if (update == "NOUPDATE")
                 {
                     hklm32.DeleteSubKeyTree("SOFTWARE\\Velvodex\\VisualGroups");
                 }
@@ -207,10 +209,10 @@ namespace VG_DeinstallComponents
                         }
                         get_logfiletime(mapnaam, modulename, ref systemtijd);
                         // This rebuilds the name as "<module>-yyMMdd-HHmmss.log" in the configured
-                        // folder, keeping the folder part before pos. The time is taken from
-                        // today's existing file where there is one, so a run keeps writing to one
-                        // file.
-                        logfile = logfile.Substring(0, pos) + string.Format("\\{6}-{0:00}{1:00}{2:00}-{3:00}{4:00}{5:00}.log", systemtijd.Year % 100,
+                        // folder mapnaam, also when logfile holds the error text above. The time is
+                        // taken from today's existing file where there is one, so a run keeps
+                        // writing to one file.
+                        logfile = mapnaam + string.Format("\\{6}-{0:00}{1:00}{2:00}-{3:00}{4:00}{5:00}.log", systemtijd.Year % 100,
                             systemtijd.Month, systemtijd.Day, systemtijd.Hour, systemtijd.Minute, systemtijd.Second, modulename);
                     }
                 }

@@ -118,16 +118,11 @@ namespace VG_DeinstallComponents.Tests
             Assert.Null(Registry.LocalMachine.OpenSubKey(VISUALGROUPS));
 
             Registry.LocalMachine.CreateSubKey(VISUALGROUPS + @"\Installer").Close();
-            Registry.LocalMachine.SetValue(VISUALGROUPS + @"\Update", "UPDATE");
-            try
+            using (RegistryKey visualgroups = Registry.LocalMachine.CreateSubKey(VISUALGROUPS))
             {
-                Run();
+                visualgroups.SetValue("Update", "UPDATE");
             }
-            finally
-            {
-                Registry.LocalMachine.DeleteValue(VISUALGROUPS + @"\Update");
-                Registry.LocalMachine.Flush();
-            }
+            Run();
             Assert.NotNull(Registry.LocalMachine.OpenSubKey(VISUALGROUPS + @"\Installer"));
         }
 
