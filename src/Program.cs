@@ -11,7 +11,6 @@ namespace VG_DeinstallComponents
     {
         static void Main(string[] args)
         {
-            string message = string.Empty;
             int checkpoint = 100;
             string installationpath = get_registry_installationpath();
             string special_commonprograms;
