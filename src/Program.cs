@@ -157,8 +157,7 @@ namespace VG_DeinstallComponents
                 RegistryKey rk = hklm.OpenSubKey(@"Software\Velvodex\VisualGroups\Installer\CurrentVersion\Tracing", RegistryKeyPermissionCheck.ReadSubTree);
                 try
                 {
-                    object value = rk.GetValue("logfile", string.Empty);
-                       logfile = value.ToString();
+                    logfile = rk.GetValue("logfile", string.Empty).ToString();
                 }
                 catch (Exception)
                 {
@@ -166,10 +165,9 @@ namespace VG_DeinstallComponents
                 // make tha loglevel, therefore we can logging, or stop
                 try
                 {
-                    object o3 = rk.GetValue("installer", string.Empty);
                     // If the value is missing or not a number, loglevel keeps its earlier value of
                     // 0.
-                    loglevel = Convert.ToInt32(o3.ToString());
+                    loglevel = Convert.ToInt32(rk.GetValue("installer", string.Empty).ToString());
                 }
                 catch (Exception)
                 {
