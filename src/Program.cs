@@ -197,7 +197,7 @@ namespace VG_DeinstallComponents
                             // For "C:\T\inst.log" (length 13, pos 4) it takes 13 - 5 - 4 = 4
                             // characters, giving "inst".
                             modulename = logfile.Substring(pos + 1, logfile.Length - 5 - pos);
-                            mapnaam = logfile.Substring(0, logfile.LastIndexOf("\\"));
+                            mapnaam = logfile.Substring(0, pos);
                             System.IO.Directory.CreateDirectory(mapnaam);
                         }
                         catch (Exception exception)
